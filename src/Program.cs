@@ -105,15 +105,15 @@ internal static class Scout
                         // Request lines must match exactly, so query strings or other HTTP
                         // versions fall through to 403; /scan rereads the cached totals and
                         // /sample reuses them.
-                        bool hardware = request == "GET /scan HTTP/1.1";
-                        bool local = request == "GET /sample HTTP/1.1";
+                        bool scan = request == "GET /scan HTTP/1.1";
+                        bool sample = request == "GET /sample HTTP/1.1";
                         bool alive = request == "GET /alive HTTP/1.1";
                         bool stop = request == "POST /quit HTTP/1.1";
-                        if (hardware || local || alive || stop)
+                        if (scan || sample || alive || stop)
                         {
                             lease.Restart();
                             done = stop;
-                            Reply(s, "application/json", (stop || alive) ? "{}" : Hardware.Read(hardware), true);
+                            Reply(s, "application/json", (stop || alive) ? "{}" : Hardware.Read(scan), true);
                             return;
                         }
                     }
